@@ -131,6 +131,26 @@ namespace bluerx2
         int xn;
         string connectdev;
 
+        public MainPage()
+        {
+            this.InitializeComponent();
+
+            //  bluetooth watcher.
+            lewatcher = new BluetoothLEAdvertisementWatcher();
+            lewatcher.Received += OnlewatherReceived;
+
+            //  display & link check timer.
+            timer1 = new DispatcherTimer();
+            timer1.Interval = TimeSpan.FromMilliseconds(1000);
+            timer1.Tick += writeData;
+
+            sdata = new byte[20];
+            oscdt = new byte[80];
+            pi = (float)Math.PI;
+            tt = 0.02f;
+            bt1f = 1;
+        }
+
         public ObservableCollection<string> Items
         {
             get { return _items; }
@@ -153,9 +173,11 @@ namespace bluerx2
                 {
                     // Advertisements whose type name contains "UnConnectable" are skipped.
                     if (btAdv.AdvertisementType.ToString
-                        ().LastIndexOf("UnConnectable") < 0)
+                        ().LastIndexOf("UnConnectable") < 0 && !foundDevices.Contains(btAdv.BluetoothAddress.ToString("x")))
                     {
 
+                        foundDevices.Add(btAdv.BluetoothAddress.ToString("x"));
+                        devlist[n] = btAdv.BluetoothAddress;
                         TextBlock1.Text += ("\n" + n.ToString() + " : " + string.Format("[{0}]", btAdv.BluetoothAddress.ToString("x")));
                         // In auto-connect mode, scanning stops at the first address that matches
                         // the text typed as a lowercase hex string with no separators.
@@ -165,6 +187,7 @@ namespace bluerx2
                             conn = n;
                             ConnectTo();
                         }
+                        n++;
                     }
                 });
             }
@@ -590,7 +613,7 @@ namespace bluerx2
                 sx = -sx;
                 sy = -sy;
                 mmx = (float)(mgx * Math.Cos(sy) - mgz * Math.Sin(sy));
-                mmy = (float)(mgx * Math.Sin(sx) * Math.Sin(sy) + mgy * Math.Cos(sx) + mgz * Math.Sin(sx) + Math.Cos(sy));
+                mmy = (float)(mgx * Math.Sin(sx) * Math.Sin(sy) + mgy * Math.Cos(sx) + mgz * Math.Sin(sx) * Math.Cos(sy));
                 mmz = (float)(mgz * Math.Cos(sx) * Math.Sin(sy) - mgy * Math.Sin(sx) + mgz * Math.Cos(sx) * Math.Cos(sy));
                 sx = -sx;
                 sy = -sy;
@@ -702,9 +725,8 @@ namespace bluerx2
                 sdts = "";
                 for (int j = 0; j < 14; j++)
                 {
-                    // j never reaches 19 here, so every value, including the last, is followed by
-                    // a comma.
-                    if (j < 19)
+                    // Every value but the last is followed by a comma.
+                    if (j < 13)
                     {
                         sdts = sdts + sdt[j] + ",";
                     }
