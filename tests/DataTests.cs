@@ -4,17 +4,13 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
+using static bluerx2.Tests.RunningPage;
 
 namespace bluerx2.Tests
 {
     public class DataTests
     {
         private static readonly byte[] Level = Packet(30, 0, 1, 16384, 100, 0, 0, 1000, 1000, 0);
-
-        private static byte[] Packet(params short[] words)
-        {
-            return RunningPage.Packet(words);
-        }
 
         private static double A(short raw)
         {
@@ -36,7 +32,7 @@ namespace bluerx2.Tests
         {
             using var page = new RunningPage(phases.SelectMany(p => Enumerable.Repeat(p, 32)));
             page.Connect();
-            return phases.Select(p => RunningPage.Values(page.Receive(32))).ToArray();
+            return phases.Select(p => Values(page.Receive(32))).ToArray();
         }
 
         [Fact]
@@ -63,7 +59,7 @@ namespace bluerx2.Tests
         {
             using var page = new RunningPage(Enumerable.Repeat(Level, 1000));
             page.Connect();
-            var text = RunningPage.Values(page.Receive(24));
+            var text = Values(page.Receive(24));
             page.Type("button10");
             var osc = page.ReceiveUntil(d => d.Length == 80);
             Assert.Equal("/A/B/C", Encoding.ASCII.GetString(osc, 0, 6));
@@ -99,7 +95,7 @@ namespace bluerx2.Tests
             page.Type("button9");
             Thread.Sleep(1500);
             page.Type("button9");
-            Near(7 * Math.PI / 4, RunningPage.Values(page.Receive(400))[9]);
+            Near(7 * Math.PI / 4, Values(page.Receive(400))[9]);
         }
 
         [Fact]
