@@ -148,7 +148,7 @@ namespace bluerx2
             oscdt = new byte[80];
             pi = (float)Math.PI;
             tt = 0.02f;
-            bt1f = 1;
+            bt1f = 1; bt3f = 1;
         }
 
         public ObservableCollection<string> Items
@@ -160,6 +160,8 @@ namespace bluerx2
         async void Execute()
         {
             //  get BLE devices.
+            foundDevices.Clear();
+            n = 0;
             lewatcher.Start();
             TextBlock1.Text = ("Starting device watcher...");
         }
@@ -197,6 +199,8 @@ namespace bluerx2
         private async void ConnectTo()
         {
 
+            if (characteristic != null) characteristic.ValueChanged -= OnValueChanged;
+            if (device != null) device.Dispose();
             device = await BluetoothLEDevice.FromBluetoothAddressAsync(devlist[n]);
             // Services[0] and Characteristics[0] are read without a count check, so the device
             // must expose this service and characteristic.
@@ -353,17 +357,19 @@ namespace bluerx2
             oscdt[0] = 0x2f; oscdt[1] = 0x41;
             oscdt[2] = 0x2f; oscdt[3] = 0x42;
             oscdt[4] = 0x2f; oscdt[5] = 0x43;
-            oscdt[7] = 0x2c;
-            i = 8;
-            // One marker byte per value fills offsets 8..21. The 14 four-byte floats then start at
-            // offset 23, in the machine's native byte order from BitConverter.
+            oscdt[8] = 0x2c;
+            i = 9;
+            // The address and its terminator fill offsets 0..7. The type tag "," and one 'f' per
+            // value fill 8..22 and its terminator 23. The 14 four-byte floats then start at offset
+            // 24, big-endian.
             for (int j = 0; j < 14; j++) { oscdt[j + i] = 0x66; }
-            i = 22;
-            oscdt[i] = 0x2c;
             i = 23;
+            oscdt[i] = 0x00;
+            i = 24;
             for (int j = 0; j < 14; j++)
             {
                 dat = BitConverter.GetBytes(sdt[j]);
+                if (BitConverter.IsLittleEndian) Array.Reverse(dat);
                 oscdt[i + j * 4] = dat[0];
                 oscdt[i + j * 4 + 1] = dat[1];
                 oscdt[i + j * 4 + 2] = dat[2];
@@ -694,6 +700,7 @@ namespace bluerx2
                 qx = gx / ag * (float)Math.Sin(ag * tt / 2);
                 qy = gy / ag * (float)Math.Sin(ag * tt / 2);
                 qz = gz / ag * (float)Math.Sin(ag * tt / 2);
+                if (ag == 0) { qx = 0; qy = 0; qz = 0; }
 
                 // The quaternion parts are averaged over 8 slots, component by component. The
                 // result is not renormalized.
@@ -768,6 +775,7 @@ namespace bluerx2
                 bt2f = 1;
                 bt3f = 1;
                 bt4f = 0; bt5f = 0; bt6f = 0; bt7f = 0; bt8f = 0; bt9f = 0; bt10f = 0;
+                connectdev = null;
                 Execute();
             }
         }
@@ -778,7 +786,7 @@ namespace bluerx2
             {
                 bt1f = 1;
                 bt2f = 0;
-                bt4f = 1; bt5f = 1; bt6f = 1;
+                if (n > 0) { bt4f = 1; bt5f = 1; bt6f = 1; }
 
                 // nmax is the upper bound for the "+" button's device index.
                 nmax = n - 1;
@@ -792,19 +800,22 @@ namespace bluerx2
         //  connect by address.
         private void Button3_Click(object sender, RoutedEventArgs e)
         {
-            bt1f = 0;
-            bt3f = 0;
-            bt4f = 0; bt5f = 0; bt6f = 0;
-            bt7f = 1; bt9f = 1; bt10f = 1;
+            if (bt3f == 1 && UInt16.TryParse(TextBox5.Text, out _) && IPAddress.TryParse(TextBox4.Text, out _))
+            {
+                bt1f = 0;
+                bt3f = 0;
+                bt4f = 0; bt5f = 0; bt6f = 0;
+                bt7f = 1; bt9f = 1; bt10f = 1;
 
-            // UDP
-            serverPort = Int32.Parse(TextBox5.Text);
-            skt = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            serverHost = IPAddress.Parse(TextBox4.Text);
-            ep = new IPEndPoint(serverHost, serverPort);
+                // UDP
+                serverPort = Int32.Parse(TextBox5.Text);
+                skt = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                serverHost = IPAddress.Parse(TextBox4.Text);
+                ep = new IPEndPoint(serverHost, serverPort);
 
-            connectdev = TextBox3.Text;
-            Execute();
+                connectdev = TextBox3.Text;
+                Execute();
+            }
         }
 
         private void button4_Click(object sender, RoutedEventArgs e)
@@ -829,7 +840,7 @@ namespace bluerx2
 
         private void button6_Click(object sender, RoutedEventArgs e) //  Connect.
         {
-            if (bt6f == 1)
+            if (bt6f == 1 && UInt16.TryParse(TextBox5.Text, out _) && IPAddress.TryParse(TextBox4.Text, out _))
             {
                 bt1f = 0;
                 bt3f = 0;

@@ -88,9 +88,10 @@ namespace Windows.Devices.Bluetooth
         }
     }
 
-    public sealed class BluetoothLEDevice
+    public sealed class BluetoothLEDevice : IDisposable
     {
         private Sensor sensor;
+        private GattCharacteristic characteristic;
 
         public static Task<BluetoothLEDevice> FromBluetoothAddressAsync(ulong bluetoothAddress)
         {
@@ -104,9 +105,16 @@ namespace Windows.Devices.Bluetooth
             var services = new List<GattDeviceService>();
             if (serviceUuid == new Guid("6E400001-B5A3-F393-E0A9-E50E24DCCA9E"))
             {
-                services.Add(new GattDeviceService { Characteristic = new GattCharacteristic { Packets = sensor.Packets } });
+                characteristic ??= new GattCharacteristic { Packets = sensor.Packets };
+                services.Add(new GattDeviceService { Characteristic = characteristic });
             }
             return Task.FromResult(new GattDeviceServicesResult { Services = services });
+        }
+
+        //  Closing the device ends the notifications of its characteristic.
+        public void Dispose()
+        {
+            characteristic?.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None);
         }
     }
 }

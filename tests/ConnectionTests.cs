@@ -50,12 +50,16 @@ namespace bluerx2.Tests
         }
 
         [Fact]
-        public void AutoConnectConnectsTheDeviceOfTheTypedAddress()
+        public void AutoConnectConnectsTheDeviceOfTheTypedAddressAlsoOnceAScanListedIt()
         {
             using var page = new RunningPage(Enumerable.Repeat(Cool, 1000));
             page.Type("TextBox3 a1b2c3d4e502", "Button3");
             page.Shows("TextBlock1", "1 : [a1b2c3d4e502] | Start.");
             Assert.Equal(1000 * 0.767, RunningPage.Values(page.Receive(10))[0], 0.01);
+            page.Type("button7", "Button1");
+            page.Wait(() => page.Text("TextBlock1") == "Starting device watcher... | 0 : [a1b2c3d4e501] | 1 : [a1b2c3d4e502]");
+            page.Type("Button3");
+            page.Shows("TextBlock1", "1 : [a1b2c3d4e502] | Start.");
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -62,8 +63,8 @@ namespace bluerx2.Tests
             var text = Values(page.Receive(24));
             page.Type("button10");
             var osc = page.ReceiveUntil(d => d.Length == 80);
-            Assert.Equal("/A/B/C", Encoding.ASCII.GetString(osc, 0, 6));
-            for (int j = 0; j < 14; j++) Assert.Equal(text[j], BitConverter.ToSingle(osc, 23 + 4 * j));
+            Assert.Equal("/A/B/C\0\0,ffffffffffffff\0", Encoding.ASCII.GetString(osc, 0, 24));
+            for (int j = 0; j < 14; j++) Assert.Equal(text[j], BinaryPrimitives.ReadSingleBigEndian(osc.AsSpan(24 + 4 * j)));
             page.Type("button10");
             page.ReceiveUntil(d => Encoding.ASCII.GetString(d) == BitConverter.ToString(Level));
             page.Type("button10");
