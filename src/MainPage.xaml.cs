@@ -137,7 +137,7 @@ namespace bluerx2
 
             //  bluetooth watcher.
             lewatcher = new BluetoothLEAdvertisementWatcher();
-            lewatcher.Received += OnlewatherReceived;
+            lewatcher.Received += OnlewatcherReceived;
 
             //  display & link check timer.
             timer1 = new DispatcherTimer();
@@ -166,7 +166,7 @@ namespace bluerx2
             TextBlock1.Text = ("Starting device watcher...");
         }
 
-        private async void OnlewatherReceived(BluetoothLEAdvertisementWatcher w, BluetoothLEAdvertisementReceivedEventArgs btAdv)
+        private async void OnlewatcherReceived(BluetoothLEAdvertisementWatcher w, BluetoothLEAdvertisementReceivedEventArgs btAdv)
         {
             //  check RSSI(dB).
             if (btAdv.RawSignalStrengthInDBm <= 0)
@@ -220,8 +220,8 @@ namespace bluerx2
 
         /// <summary>
         /// Runs for every notification from the subscribed characteristic. Each packet must hold at
-        /// least 20 bytes, because exactly the first 20 are copied into sdata. Start() then decodes
-        /// them and sends the result.
+        /// least 20 bytes, because exactly the first 20 are copied into sdata. convertData() then
+        /// decodes them and sends the result.
         /// </summary>
         private async void OnValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
@@ -238,7 +238,7 @@ namespace bluerx2
             if (rxna > 10000) rxna = 1;
 
             //  convert binary to flostring.
-            Start();
+            convertData();
         }
 
         //  Display Data.  
@@ -381,7 +381,7 @@ namespace bluerx2
 
 
 
-        private void Start()
+        private void convertData()
         {
             // Bytes 0..13 form seven big-endian 16-bit words: a high byte, then a low byte.
             dl[0] = (short)((sdata[0] << 8) | sdata[1]);
