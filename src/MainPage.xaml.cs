@@ -530,23 +530,23 @@ namespace bluerx2
 
                 if (ay == 0)
                 {
-                    if (az >= 0) { sx = 0; } else { sx = (float)pi; }
+                    if (az >= 0) { sx = 0; } else { sx = pi; }
                 }
                 else if (ay > 0 && az >= 0)
                 {
-                    sx = (float)pi / 2 - (float)Math.Atan(az2 / ay);
+                    sx = pi / 2 - (float)Math.Atan(az2 / ay);
                 }
                 else if (ay > 0 && az < 0)
                 {
-                    sx = (float)pi / 2 - (float)Math.Atan(az2 / ay);
+                    sx = pi / 2 - (float)Math.Atan(az2 / ay);
                 }
                 else if (ay < 0 && az < 0)
                 {
-                    sx = -(float)pi / 2 - (float)Math.Atan(az2 / ay);
+                    sx = -pi / 2 - (float)Math.Atan(az2 / ay);
                 }
                 else if (ay < 0 && az >= 0)
                 {
-                    sx = -(float)pi / 2 - (float)Math.Atan(az2 / ay);
+                    sx = -pi / 2 - (float)Math.Atan(az2 / ay);
                 }
                 // Past about 72 degrees (2*pi/5), sx is recomputed from az alone instead of the
                 // combined x/z magnitude.
@@ -555,23 +555,23 @@ namespace bluerx2
                     sx = 0;
                     if (ay == 0)
                     {
-                        if (az >= 0) { sx = 0; } else { sx = (float)pi; }
+                        if (az >= 0) { sx = 0; } else { sx = pi; }
                     }
                     else if (ay > 0 && az >= 0)
                     {
-                        sx = (float)pi / 2 - (float)Math.Atan(az / ay);
+                        sx = pi / 2 - (float)Math.Atan(az / ay);
                     }
                     else if (ay > 0 && az < 0)
                     {
-                        sx = (float)pi / 2 - (float)Math.Atan(az / ay);
+                        sx = pi / 2 - (float)Math.Atan(az / ay);
                     }
                     else if (ay < 0 && az < 0)
                     {
-                        sx = -(float)pi / 2 - (float)Math.Atan(az / ay);
+                        sx = -pi / 2 - (float)Math.Atan(az / ay);
                     }
                     else if (ay < 0 && az >= 0)
                     {
-                        sx = -(float)pi / 2 - (float)Math.Atan(az / ay);
+                        sx = -pi / 2 - (float)Math.Atan(az / ay);
                     }
                 }
                 // Pitch around y comes from the ax/az ratio. If ax is 0, sy stays 0.
@@ -582,19 +582,19 @@ namespace bluerx2
                 }
                 else if (ax > 0 && az >= 0)
                 {
-                    sy = -(float)pi / 2 + (float)Math.Atan(az / ax);
+                    sy = -pi / 2 + (float)Math.Atan(az / ax);
                 }
                 else if (ax > 0 && az < 0)
                 {
-                    sy = -(float)pi / 2 + (float)Math.Atan(az / ax);
+                    sy = -pi / 2 + (float)Math.Atan(az / ax);
                 }
                 else if (ax < 0 && az < 0)
                 {
-                    sy = (float)pi / 2 + (float)Math.Atan(az / ax);
+                    sy = pi / 2 + (float)Math.Atan(az / ax);
                 }
                 else if (ax < 0 && az >= 0)
                 {
-                    sy = (float)pi / 2 + (float)Math.Atan(az / ax);
+                    sy = pi / 2 + (float)Math.Atan(az / ax);
                 }
 
                 //  get sz (Direction find).
@@ -629,23 +629,23 @@ namespace bluerx2
                 // 0 branches add pi so the result stays continuous across the left half-plane.
                 if (mmx == 0)
                 {
-                    if (mmy >= 0) { sz = 0; } else { sz = (float)pi; }
+                    if (mmy >= 0) { sz = 0; } else { sz = pi; }
                 }
                 else if (mmx > 0 && mmy >= 0)
                 {
-                    sz = (float)pi / 2 - (float)Math.Atan(mmy / mmx);
+                    sz = pi / 2 - (float)Math.Atan(mmy / mmx);
                 }
                 else if (mmx > 0 && mmy < 0)
                 {
-                    sz = (float)pi / 2 - (float)Math.Atan(mmy / mmx);
+                    sz = pi / 2 - (float)Math.Atan(mmy / mmx);
                 }
                 else if (mmx < 0 && mmy < 0)
                 {
-                    sz = 1.5f * (float)pi - (float)Math.Atan(mmy / mmx);
+                    sz = 1.5f * pi - (float)Math.Atan(mmy / mmx);
                 }
                 else if (mmx < 0 && mmy >= 0)
                 {
-                    sz = 1.5f * (float)pi - (float)Math.Atan(mmy / mmx);
+                    sz = 1.5f * pi - (float)Math.Atan(mmy / mmx);
                 }
  
                 // The angles are smoothed with a 16-slot ring, twice as long as the raw-data ring.
@@ -666,17 +666,17 @@ namespace bluerx2
                 sy /= 16;
                 sz /= 16;
 
-                if (updn == 1) { sy += (float)pi; ax = -ax; az = -az; }
+                if (updn == 1) { sy += pi; ax = -ax; az = -az; }
                 // This folds sy into the range [-pi, pi) after the face-down offset of pi is
                 // added.
-                if (sy >= (float)pi && sy < 2 * (float)pi)
+                if (sy >= pi && sy < 2 * pi)
                 {
-                    sy -= 2 * (float)pi;
+                    sy -= 2 * pi;
                 }
 
-                g1 = sdt[4] * (float)pi / 180;
-                g2 = sdt[5] * (float)pi / 180;
-                g3 = sdt[6] * (float)pi / 180;
+                g1 = sdt[4] * pi / 180;
+                g2 = sdt[5] * pi / 180;
+                g3 = sdt[6] * pi / 180;
 
                 gx = g1;
                 gy = g2;
@@ -684,7 +684,7 @@ namespace bluerx2
 
                 // This reverses the heading's direction of rotation. A heading of exactly 0 is
                 // kept as 0 rather than becoming 2*pi.
-                if (sz != 0) { sz = 2 * (float)pi - sz; }
+                if (sz != 0) { sz = 2 * pi - sz; }
 
                 // From here on, slots 7..9 hold the tilt and heading in radians, no longer
                 // magnetometer values.
