@@ -174,8 +174,7 @@ namespace bluerx2
                 await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
                 {
                     // Advertisements whose type name contains "UnConnectable" are skipped.
-                    if (btAdv.AdvertisementType.ToString
-                        ().LastIndexOf("UnConnectable") < 0 && !foundDevices.Contains(btAdv.BluetoothAddress.ToString("x")))
+                    if (btAdv.AdvertisementType.ToString().LastIndexOf("UnConnectable") < 0 && !foundDevices.Contains(btAdv.BluetoothAddress.ToString("x")))
                     {
 
                         foundDevices.Add(btAdv.BluetoothAddress.ToString("x"));
@@ -266,12 +265,12 @@ namespace bluerx2
             {
                 for (int j = 0; j < 14; j++)
                 {
-                    TextBlock3.Text += (" " + string.Format(("{0}"), (((Math.Floor(sdt[j] * 100)) / 100).ToString())));
+                    TextBlock3.Text += (" " + (Math.Floor(sdt[j] * 100) / 100).ToString());
                 }
             }
             else if (outflag == 2)
             {
-                TextBlock3.Text += (" " + string.Format(("{0}"), BitConverter.ToString(sdata)));
+                TextBlock3.Text += (" " + BitConverter.ToString(sdata));
             }
             // The status text is cleared every 11 ticks so it does not grow without limit.
             p++;
@@ -288,7 +287,6 @@ namespace bluerx2
         //  send UDP packet.  
         private async void sendUdp()
         {
-            sddt = null;
             sddt = Encoding.ASCII.GetBytes(sdts);
             skt.SendTo(sddt, ep);
         }
@@ -745,7 +743,6 @@ namespace bluerx2
             }
             else
             {   //  Supports for driver developers.
-                sdts = "";
                 sdts = BitConverter.ToString(sdata);
             }
 
