@@ -310,8 +310,8 @@ namespace bluerx2
         }
 
         /// <summary>
-        /// Same scaling with a range of about ±1000. Its result is converted to radians at line
-        /// 635, so it is read as degrees per second.
+        /// Same scaling with a range of about ±1000. Its result is converted to radians in
+        /// convertData() (g1..g3), so it is read as degrees per second.
         /// </summary>
         float ntof(short x)
         {
@@ -511,7 +511,8 @@ namespace bluerx2
                 az = sdt[3];
                 updn = 0;
                 // When the sensor is face down (az < 0), x and z are mirrored so the angle math
-                // below always works on an upright vector. Line 629 undoes this for the pitch.
+                // below always works on an upright vector. The face-down step after
+                // the averaging undoes this for the pitch.
                 if (az >= 0) { updn = 0; } else { updn = 1; }
                 if (updn == 1)
                 {
@@ -613,7 +614,7 @@ namespace bluerx2
 
                 mmx = mmy = mmz = 0;
                 // The tilt angles are negated only while the field is rotated back to horizontal,
-                // then restored on line 588. The averaged values below keep the original sign.
+                // then restored. The averaged values below keep the original sign.
                 sx = -sx;
                 sy = -sy;
                 mmx = (float)(mgx * Math.Cos(sy) - mgz * Math.Sin(sy));
