@@ -361,8 +361,6 @@ namespace bluerx2
             // value fill 8..22 and its terminator 23. The 14 four-byte floats then start at offset
             // 24, big-endian.
             for (int j = 0; j < 14; j++) { oscdt[j + i] = 0x66; }
-            i = 23;
-            oscdt[i] = 0x00;
             i = 24;
             for (int j = 0; j < 14; j++)
             {
